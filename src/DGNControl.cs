@@ -17,7 +17,7 @@ namespace DesignGroupNumbering
 {
     public class DGNControl
     {
-        private const string SystemFilesDirectoryEnvironmentVariable = "XS_SYSTEM";
+        public const string SystemFilesDirectoryEnvironmentVariable = "XS_SYSTEM";
         protected Model m_TSModel = null;
         protected DataView m_PartsDataView = null;
         private DataTable colourTable = null;
