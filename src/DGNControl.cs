@@ -509,6 +509,26 @@ namespace DesignGroupNumbering
             // GroupSelectedParts. That enumerator is not reset here, so a second pass in the same
             // session sees no objects.
             RemoveMarkForObjestNotInFilters();
+
+            // The stamp is taken after numbering, so the next modified-only run reports the changes
+            // made after this run, not the marks this run writes. The file is written only when the
+            // model folder exists.
+            ModificationStamp LocalModifiedStampDataFinal = ModelHistory.GetCurrentModificationStamp();
+            
+            if (!Directory.Exists(modelInfo.ModelPath))
+            {
+                return;
+            }
+
+            if (File.Exists(StringResolver.GetString(18922)))
+            {
+                File.Delete(StringResolver.GetString(18922));
+            }
+            FileStream fs2 = new FileStream(StringResolver.GetString(18922), FileMode.OpenOrCreate, FileAccess.Write);
+            StreamWriter writer = new StreamWriter(fs2);
+            writer.WriteLine(LocalModifiedStampDataFinal.LocalStamp);
+            writer.Close();
+            fs2.Close();
         }
 
         /// <summary>
@@ -922,12 +942,10 @@ namespace DesignGroupNumbering
                             string profile = "";
                             string material = "";
                             string label = "";
-                            // The Length column is filled from the WIDTH report property, and the
-                            // sort and tolerance checks run on that value.
                             modelObject.GetReportProperty("ID", ref modelID);
                             modelObject.GetReportProperty("PROFILE", ref profile);
                             modelObject.GetReportProperty(StringResolver.GetString(18893), ref material);
-                            modelObject.GetReportProperty("WIDTH", ref length);
+                            modelObject.GetReportProperty("LENGTH", ref length);
                             modelObject.GetUserProperty("ASSEMBLY_POS", ref label);
 
                             DataRow dataTableRow2 = partsTable.NewRow();
@@ -952,26 +970,6 @@ namespace DesignGroupNumbering
 
             //Modification: 25 Feb, 2017 - Sorting based on the Profile, material and length.
             m_PartsDataView.Sort = "Profile Name ASC, Material ASC, Length DESC";
-
-            // The stamp is taken after collecting, so the next modified-only run reports changes
-            // made after this run, including the marks this run writes. The file is written only
-            // when the model folder exists.
-            ModificationStamp LocalModifiedStampDataFinal = ModelHistory.GetCurrentModificationStamp();
-            
-            if (!Directory.Exists(modelInfo.ModelPath))
-            {
-                return;
-            }
-
-            if (File.Exists(StringResolver.GetString(18922)))
-            {
-                File.Delete(StringResolver.GetString(18922));
-            }
-            FileStream fs2 = new FileStream(StringResolver.GetString(18922), FileMode.OpenOrCreate, FileAccess.Write);
-            StreamWriter writer = new StreamWriter(fs2);
-            writer.WriteLine(LocalModifiedStampDataFinal.LocalStamp);
-            writer.Close();
-            fs2.Close();
         }
 
         /// <summary>

@@ -113,6 +113,7 @@ namespace DesignGroupNumbering
         private CheckBox AddCheckBox(string text, int x)
         {
             CheckBox checkBox = new CheckBox();
+            checkBox.Name = text;
             checkBox.Text = text;
             checkBox.Location = new Point(x, 272);
             checkBox.Size = new Size(156, 24);
