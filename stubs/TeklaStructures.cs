@@ -42,15 +42,7 @@ namespace Tekla.Structures
         // The host's main window: a real window that is never shown.
         public static IWin32Window MainWindow
         {
-            get
-            {
-                if (mainWindow == null)
-                {
-                    mainWindow = new Form();
-                    mainWindow.CreateControl();
-                }
-                return mainWindow;
-            }
+            get { return mainWindow ?? (mainWindow = new Form()); }
         }
     }
 }
