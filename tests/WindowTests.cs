@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using DesignGroupNumbering;
 using Tekla.Structures;
 using Tekla.Structures.Model;
 using Xunit;
