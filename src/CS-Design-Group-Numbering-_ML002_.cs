@@ -65,12 +65,7 @@ namespace DesignGroupNumbering
                 // Passing the host main window as owner keeps the numbering window in front of the
                 // host.
                 form.Show(Tekla.Structures.TeklaStructures.MainWindow);
-                // The message loop runs only if the form has focus right after Show; otherwise
-                // Main returns.
-                if (form.ContainsFocus == true)
-                {
-                    Application.Run(form);
-                }
+                Application.Run(form);
 
             }
         }

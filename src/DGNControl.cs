@@ -543,10 +543,10 @@ namespace DesignGroupNumbering
             { 
                 string identifier = Convert.ToString((DGNDataView[j])["Prefix"]);
                 string label = Convert.ToString((DGNDataView[j])["Number"]);
-                // With letters and no Number given, numbering starts at 65 instead of 1. If
+                // With letters and no Number given, numbering starts at 1, the first letter. If
                 // TryParse fails, startNumber becomes 0, and ConvertStartNumberToChars returns an
                 // empty string for 0.
-                if (numberWithLetters && label == string.Empty) label = "65";
+                if (numberWithLetters && label == string.Empty) label = "1";
                 int startNumber = 1;
                 int.TryParse(label, out startNumber);
                 List<PartData> partDataList = new List<PartData>();
@@ -689,7 +689,7 @@ namespace DesignGroupNumbering
                 string label = Convert.ToString(DGNFilterTableRow["Number"]);
                 if (numberWithLetters && label == string.Empty)
                 {
-                    label = "65";
+                    label = "1";
                 }
                 int startNumber = 1;
                 int.TryParse(label, out startNumber);
@@ -740,8 +740,11 @@ namespace DesignGroupNumbering
                     string material = "";
                     double partLength = 0;
                     int partID = 0;
+                    string mark = "";
                     // These are the values stored by the previous all-objects run. They are
-                    // compared below to decide whether the mark needs rewriting.
+                    // compared below to decide whether the mark needs rewriting. A mark still
+                    // holding the placeholder from GroupSelectedParts is always rewritten.
+                    modelPart.GetUserProperty("ASSEMBLY_POS", ref mark);
                     modelPart.GetUserProperty("MARK", ref profile); // Mark
                     modelPart.GetUserProperty("MATERIAL", ref material); // Material
                     modelPart.GetUserProperty("LENGTH", ref partLength); // Length of part
@@ -827,7 +830,7 @@ namespace DesignGroupNumbering
                     partDataList[index] = partData2;
 
                     // 11.3.0 - comparing UDA is slow so only do it if the option is selected, checking first if the rest of them have changed already
-                    if (partData2.partID != partID ||
+                    if (mark == StringResolver.GetString(18904) || partData2.partID != partID ||
                         (partData2.profile != profile ||
                         partData2.material != material ||
                         CheckPartsLengthDifference(partData2.length, partLength, lengthTolerance))

@@ -236,10 +236,10 @@ namespace DesignGroupNumbering.Tests
         public void LettersFollowTheNumberingOption()
         {
             Environment.SetEnvironmentVariable(StringResolver.GetString(19182), "A1B2C");
-            WriteModel(Part(1, "F", "HEA200", 6000), Part(2, "F", "IPE300", 6000), Part(3, "F", "IPE400", 6000), Part(4, "F", "IPE500", 6000));
-            Load(Options("-", "0", letters: true), Row("F", "B", "1", "TRUE"));
+            WriteModel(Part(1, "F", "HEA200", 6000), Part(2, "F", "IPE300", 6000), Part(3, "F", "IPE400", 6000), Part(4, "F", "IPE500", 6000), Part(5, "G", "HEA200", 6000));
+            Load(Options("-", "0", letters: true), Row("F", "B", "1", "TRUE"), Row("G", "C", "", "TRUE"));
             Click("Number");
-            Assert.Equal(new[] { "B-A", "B-B", "B-C", "B-AA" }, Enumerable.Range(1, 4).Select(Mark));
+            Assert.Equal(new[] { "B-A", "B-B", "B-C", "B-AA", "C-A" }, Enumerable.Range(1, 5).Select(Mark));
 
             DGNControl control = new DGNControl();
             control.LoadValidCharsForNumbering();
@@ -255,6 +255,8 @@ namespace DesignGroupNumbering.Tests
             Assert.Equal(new[] { "B-1", "B-2", "B-3" }, Enumerable.Range(1, 3).Select(Mark));
 
             new Model().SelectModelObject(new Identifier(3)).SetUserProperty("PROFILE", "HEA100");
+            // A change that leaves profile, material and length alone still gets a real mark back.
+            new Model().SelectModelObject(new Identifier(2)).SetUserProperty("COMMENT", "checked");
             Find<CheckBox>("Renumber all").Checked = false;
             Click("Number");
             Assert.Equal(new[] { "B-1", "B-2", "B-1" }, Enumerable.Range(1, 3).Select(Mark));
