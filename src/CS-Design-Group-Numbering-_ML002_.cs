@@ -11,45 +11,30 @@ namespace DesignGroupNumbering
     public class MainApp
     {
         protected T3DModel.Model TSModel;
-        DGNControl fp;
+        DGNControl dgnControl;
 
         protected bool ConnectTS()
         {
-            fp = new DGNControl();
-            return fp.TSConnection();
+            dgnControl = new DGNControl();
+            return dgnControl.TSConnection();
         }
 
         /// <summary>
         /// Only no arguments or a first argument of "1" goes on to connect; any other first
-        /// argument leaves fl false, so the app exits without showing the window.
+        /// argument leaves proceed false, so the app exits without showing the window.
         /// </summary>
         public MainApp(string[] arguments)
         {
-            bool fl = true;
+            bool proceed = arguments.Length == 0 || arguments[0] == "1";
             TSModel = new T3DModel.Model();
-            if (arguments.Length != 0)
-            {
-                if (arguments[0] == "1")
-                {
-                    fl = true;
-                }
-                else
-                {
-                    fl = false;
-                }
-            }
-            else
-            {
-                fl = true;
-            }
 
-            if (fl == true)
+            if (proceed)
             {
-                fl = ConnectTS();
+                proceed = ConnectTS();
             }
 
             Application.EnableVisualStyles();
-            if (fl == false)
+            if (!proceed)
             {
                 Application.Exit();
                 return;
@@ -99,21 +84,16 @@ namespace DesignGroupNumbering
         }
 
         /// <summary>
-        ///  Variable clean all of the resources that are being used
+        /// Clean up all of the resources that are being used.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            // The loop body runs at most once because of the break.
-            while (disposing)
+            if (disposing)
             {
                 if (components != null)
                 {
                     components.Dispose();
-
-
                 }
-                break;
-
             }
             base.Dispose(disposing);
         }
@@ -124,34 +104,25 @@ namespace DesignGroupNumbering
             TPBar = new System.Windows.Forms.ProgressBar();
             SuspendLayout();
 
-            while (true)
-            {
+            TPBar.Location = new System.Drawing.Point(8, 8);
+            TPBar.Name = "TPBar";
+            TPBar.Size = new System.Drawing.Size(384, 32);
+            TPBar.TabIndex = 0;
 
-
-                TPBar.Location = new System.Drawing.Point(8, 8);
-                TPBar.Name = "TPBar";
-        
-                TPBar.Size = new System.Drawing.Size(384, 32);
-                TPBar.TabIndex = 0;
-
-                AutoScaleBaseSize = new System.Drawing.Size(5, 13);
-                ClientSize = new System.Drawing.Size(400, 46);
-                this.Controls.Add(TPBar);
-                FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-                Icon = (Icon)resource.GetObject("$this.Icon");
-                MaximizeBox = false;
-                Name = "ProgressBarForm";
-                Text = "Saving, please wait...";
-                break;
-
-
-            }
+            AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+            ClientSize = new System.Drawing.Size(400, 46);
+            this.Controls.Add(TPBar);
+            FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+            Icon = (Icon)resource.GetObject("$this.Icon");
+            MaximizeBox = false;
+            Name = "ProgressBarForm";
+            Text = "Saving, please wait...";
             ResumeLayout(false);
         }
 
 
         #region Values editing methods
-        public void SetProgressBarMaximun(int Max)
+        public void SetProgressBarMaximum(int Max)
         {
             TPBar.Maximum = Max;
         }
@@ -173,19 +144,13 @@ namespace DesignGroupNumbering
 
             // This wraps around: with Maximum 100, a value of 99 becomes 100 and the next call
             // resets it to 0.
-            while (true)
+            if (TPBar.Value < TPBar.Maximum)
             {
-                if (TPBar.Value < TPBar.Maximum)
-                {
-
-                    TPBar.Value = TPBar.Value + 1;
-
-                }
-                else
-                {
-                    TPBar.Value = TPBar.Minimum;
-                }
-                break;
+                TPBar.Value = TPBar.Value + 1;
+            }
+            else
+            {
+                TPBar.Value = TPBar.Minimum;
             }
         }
         #endregion

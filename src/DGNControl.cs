@@ -861,7 +861,7 @@ namespace DesignGroupNumbering
             ModelObjectSelector modelObjectSelector = m_TSModel.GetModelObjectSelector();
             _AllModelSelectedObjects = modelObjectSelector.GetAllObjects();
 
-            this.MainForm.ProgressBarWindow.SetProgressBarMaximun(_AllModelSelectedObjects.GetSize());
+            this.MainForm.ProgressBarWindow.SetProgressBarMaximum(_AllModelSelectedObjects.GetSize());
 
             // Modification: 26 feb, 2017 -Identify which are the assemblies are modified.
             if (renumberAll == false)
