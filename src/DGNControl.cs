@@ -60,26 +60,25 @@ namespace DesignGroupNumbering
         public bool TSConnection()
         {
             bool bResult = true;
-            Model model = m_TSModel;
-            if (model == null)
+            if (m_TSModel == null)
             {
                 System.Windows.Forms.MessageBox.Show(
                     "The external application is not initialized correctly." + Environment.NewLine +
-                    "Please contact your support representative.", System.Windows.Forms.Application.ProductName.ToString(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    "Please contact your support representative.", System.Windows.Forms.Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 bResult = false;
             }
             else if (!(m_TSModel.GetConnectionStatus()))
             {
                 System.Windows.Forms.MessageBox.Show(
                     "Could not connect to running Tekla Structures" + Environment.NewLine +
-                    "Please start a new session then try again", System.Windows.Forms.Application.ProductName.ToString(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    "Please start a new session then try again", System.Windows.Forms.Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 bResult = false;
             }
             else if (m_TSModel.GetInfo().ModelName.Length == 0)
             {
                 System.Windows.Forms.MessageBox.Show(
                     "There is no open model in Tekla Structures" + Environment.NewLine +
-                    "Please open a model then run the tool again", System.Windows.Forms.Application.ProductName.ToString(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                    "Please open a model then run the tool again", System.Windows.Forms.Application.ProductName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 bResult = false;
             }
 
@@ -284,15 +283,12 @@ namespace DesignGroupNumbering
         {
             // Declare the DataTable and add DataColumn objects.
             partsTable = new DataTable("Parts Data");
-            DataTable table = partsTable;
-            table.TableName = "Parts Data";
 
-            DataColumn filterNameCol = partsTable.Columns.Add("FilterName", typeof(System.String));
-            DataColumn partIDCol = partsTable.Columns.Add("Part ID", typeof(System.Int32));
-            Type profileType = typeof(System.String);
-            partsTable.Columns.Add("Profile Name", profileType);
+            partsTable.Columns.Add("FilterName", typeof(System.String));
+            partsTable.Columns.Add("Part ID", typeof(System.Int32));
+            partsTable.Columns.Add("Profile Name", typeof(System.String));
             partsTable.Columns.Add("Length", typeof(System.Double));
-            partsTable.Columns.Add("Material", profileType);
+            partsTable.Columns.Add("Material", typeof(System.String));
             partsTable.Columns.Add("Label", typeof(System.Int32));            
         }
 
@@ -427,7 +423,7 @@ namespace DesignGroupNumbering
                     rem = startNumberRef % _NumberStringIdentifierValidChars.Length;
                     if(rem==0)
                     {
-                        repeatCount = (int)_NumberStringIdentifierValidChars.Length;
+                        repeatCount = _NumberStringIdentifierValidChars.Length;
                         count--;
                     }
                     else
@@ -479,13 +475,13 @@ namespace DesignGroupNumbering
         /// </summary>
         public bool ComparePartsUDAs(ref PartData partData1, ref PartData partData2)
         {
-            bool result = !(partData1.comment2_UDA != partData2.comment2_UDA);
+            bool result = partData1.comment2_UDA == partData2.comment2_UDA;
             if (result)
-                result = !(partData1.top_foundation_pile_UDA != partData2.top_foundation_pile_UDA);
+                result = partData1.top_foundation_pile_UDA == partData2.top_foundation_pile_UDA;
             if (result)
                 result = partData1.pile_bottom_diam_UDA == partData2.pile_bottom_diam_UDA;
             if (result)
-                result = !(partData1.dowellength_UDA != partData2.dowellength_UDA);
+                result = partData1.dowellength_UDA == partData2.dowellength_UDA;
             return result;
         }
 
@@ -495,7 +491,7 @@ namespace DesignGroupNumbering
         /// </summary>
         public void PerformNumbering(DataTable DGNSettingsTable, double lengthTolerance, string separator, bool numberWithLetters, bool compareUDA, bool renumberAll)
         {
-            if (renumberAll == true)
+            if (renumberAll)
             {
                 //Renumber all
                 PerformNumberingForAllObjects(DGNSettingsTable, lengthTolerance, separator, numberWithLetters, compareUDA);
@@ -727,9 +723,9 @@ namespace DesignGroupNumbering
                     Tekla.Structures.Model.Part modelPart = m_TSModel.SelectModelObject(new Identifier(partDataList[index].partID)) as Tekla.Structures.Model.Part;
                     if (modelPart == null)
                         continue;
-                    // PartData is a struct, so this is a copy. It is written back to the list at
-                    // line 698 so that later parts can see its startNumber.
-                    PartData partData2 = (PartData)partDataList[index];
+                    // PartData is a struct, so this is a copy. It is written back to the list once
+                    // it is numbered, so that later parts can see its startNumber.
+                    PartData partData2 = partDataList[index];
                     if (compareUDA)
                     {
                         // UDAs are read only when they will be compared. Otherwise the UDA fields
@@ -805,7 +801,7 @@ namespace DesignGroupNumbering
                                 partFound = true;
                                 break;
                             }
-                            if (partFound == false)
+                            if (!partFound)
                                 startNumber++;
                         }
                     }
@@ -864,7 +860,7 @@ namespace DesignGroupNumbering
             this.MainForm.ProgressBarWindow.SetProgressBarMaximum(_AllModelSelectedObjects.GetSize());
 
             // Modification: 26 feb, 2017 -Identify which are the assemblies are modified.
-            if (renumberAll == false)
+            if (!renumberAll)
             {
                 // A stamp of 0 means there is no stamp file, the file is empty, or the model
                 // folder is missing. In that case the current stamp is used below instead of a
@@ -878,9 +874,7 @@ namespace DesignGroupNumbering
                     // content.
                     FileStream fs = new FileStream(StringResolver.GetString(18922), FileMode.OpenOrCreate, FileAccess.Read);
                     StreamReader reader = new StreamReader(fs);
-                    reader.DiscardBufferedData();
-                    string NumberingLastRunStampValue = null;
-                    NumberingLastRunStampValue = reader.ReadToEnd();
+                    string NumberingLastRunStampValue = reader.ReadToEnd();
                     reader.Close();
                     fs.Close();
 
@@ -928,7 +922,7 @@ namespace DesignGroupNumbering
                             // Every changed part in the filter gets its ASSEMBLY_POS overwritten
                             // here before numbering, so it is marked even if numbering later skips
                             // it.
-                            if (renumberAll == false && _CountModifiedObjects > 0)
+                            if (!renumberAll && _CountModifiedObjects > 0)
                             {
                                 _AllModifiedObjects.Reset();
                                 while (_AllModifiedObjects.MoveNext())
@@ -1059,7 +1053,7 @@ namespace DesignGroupNumbering
             int num = 0;
             DGNSettingsTable.Rows.Clear();
 
-            string str = Path.Combine(SettingsFolder, string.Concat(SettingsLoadName, ".dgn"));
+            string str = Path.Combine(SettingsFolder, SettingsLoadName + ".dgn");
             if (File.Exists(str))
             {
                 StreamReader stlUser = new StreamReader(str);
@@ -1090,15 +1084,15 @@ namespace DesignGroupNumbering
                         {
                             // Only a value of TRUE, in any letter case, sets the option. Anything
                             // else sets it to false.
-                            NumberWithLetters = (values[1].ToUpper() == boolList[1] ? true : false);
+                            NumberWithLetters = values[1].ToUpper() == boolList[1];
                         }
                         else if (values[0].Equals("CompareUDATags"))
                         {
-                            CompareUDA = (values[1].ToUpper() == boolList[1] ? true : false);
+                            CompareUDA = values[1].ToUpper() == boolList[1];
                         }
                         else if (values[0].Equals("RenumberAll"))
                         {
-                            RenumberAll = (values[1].ToUpper() == boolList[1] ? true : false);
+                            RenumberAll = values[1].ToUpper() == boolList[1];
                         }
 
                         if (values[0].Equals("ColourbyThis"))
