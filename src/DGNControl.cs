@@ -233,12 +233,12 @@ namespace DesignGroupNumbering
             bool isSuccess = true;
             for (int i = 0; i < filtersDirFiles.Count; i++)
             {
-                string[] ff = null;
-                if (isSuccess = SearchForModelObjectTemplateFiles(filtersDirFiles[i], StringResolver.GetString(19128), out ff))
+                string[] foundFiles = null;
+                if (isSuccess = SearchForModelObjectTemplateFiles(filtersDirFiles[i], StringResolver.GetString(19128), out foundFiles))
                 {
-                    if (ff.Length > 0)
+                    if (foundFiles.Length > 0)
                     {
-                        filterList.AddRange(ff);
+                        filterList.AddRange(foundFiles);
                     }
                 }
             }
@@ -258,11 +258,11 @@ namespace DesignGroupNumbering
             {
                 if (Directory.Exists(filterDirectory))
                 {
-                    string[] dirs = Directory.GetFiles(filterDirectory, StringResolver.GetString(19121) + searchPattern);
-                    foundFiles = new string[dirs.Length];
-                    for (var itemCount = 0; itemCount < dirs.Length; ++itemCount)
+                    string[] files = Directory.GetFiles(filterDirectory, StringResolver.GetString(19121) + searchPattern);
+                    foundFiles = new string[files.Length];
+                    for (var itemCount = 0; itemCount < files.Length; ++itemCount)
                     {
-                        string filename = new FileInfo(dirs[itemCount]).Name;
+                        string filename = new FileInfo(files[itemCount]).Name;
                         filename = filename.Replace(searchPattern ,"");
                         foundFiles[itemCount] = filename;
                     }
@@ -504,7 +504,7 @@ namespace DesignGroupNumbering
             // This must run after numbering, because it walks the enumerator filled by
             // GroupSelectedParts. That enumerator is not reset here, so a second pass in the same
             // session sees no objects.
-            RemoveMarkForObjestNotInFilters();
+            RemoveMarkForObjectsNotInFilters();
 
             // The stamp is taken after numbering, so the next modified-only run reports the changes
             // made after this run, not the marks this run writes. The file is written only when the
@@ -973,13 +973,13 @@ namespace DesignGroupNumbering
         /// Every object from the model selector that is not in the filtered parts list has its
         /// ASSEMBLY_POS set to an empty string.
         /// </summary>
-        public void RemoveMarkForObjestNotInFilters()
+        public void RemoveMarkForObjectsNotInFilters()
         {
-            List<int> assemblyPositionsToBeRemoved = new List<int>();
+            List<int> filteredPartIDs = new List<int>();
             for (int rowIndex = 0; rowIndex < m_PartsDataView.Count; rowIndex++)
             {
-                int num = Convert.ToInt32(m_PartsDataView[rowIndex]["Part ID"]);
-                assemblyPositionsToBeRemoved.Add(num);
+                int partID = Convert.ToInt32(m_PartsDataView[rowIndex]["Part ID"]);
+                filteredPartIDs.Add(partID);
             }
             // Part IDs are checked with a linear search for each object, so the cost grows as
             // objects times parts.
@@ -988,17 +988,17 @@ namespace DesignGroupNumbering
             {
                 MainForm.ProgressBarWindow.UpdateProgressBar();
 
-                bool isPositionsToBeAdded = false;
+                bool isFilteredPart = false;
                 ModelObject modelObject = _AllModelSelectedObjects.Current;
-                for (int j = 0; j < assemblyPositionsToBeRemoved.Count; j++)
+                for (int j = 0; j < filteredPartIDs.Count; j++)
                 {
-                    if (modelObject.Identifier.ID == assemblyPositionsToBeRemoved[j])
+                    if (modelObject.Identifier.ID == filteredPartIDs[j])
                     {
-                        isPositionsToBeAdded = true;
+                        isFilteredPart = true;
                         break;
                     }
                 }
-                if (isPositionsToBeAdded)
+                if (isFilteredPart)
                 {
                     continue;
                 }
@@ -1049,24 +1049,24 @@ namespace DesignGroupNumbering
         public void LoadSettings(string SettingsFolder, string SettingsLoadName, DataTable DGNSettingsTable, ref string LengthTolerance, ref string NumberSeparator,
             ref bool NumberWithLetters, ref bool CompareUDA, ref bool RenumberAll)
         {
-            bool flag = true;
-            int num = 0;
+            bool rowOpen = true;
+            int keyCount = 0;
             DGNSettingsTable.Rows.Clear();
 
-            string str = Path.Combine(SettingsFolder, SettingsLoadName + ".dgn");
-            if (File.Exists(str))
+            string settingsFile = Path.Combine(SettingsFolder, SettingsLoadName + ".dgn");
+            if (File.Exists(settingsFile))
             {
-                StreamReader stlUser = new StreamReader(str);
+                StreamReader reader = new StreamReader(settingsFile);
                 DataRow row = DGNSettingsTable.NewRow();
-                while (stlUser.Peek() >= 0)
+                while (reader.Peek() >= 0)
                 {
                     // A new row is started only after the previous one was closed by a blank line,
                     // so keys up to the next blank line all fill the same row.
-                    if (!flag)
+                    if (!rowOpen)
                         row = DGNSettingsTable.NewRow();
 
-                    string str1 = stlUser.ReadLine();
-                    string[] values = str1.Split(new char[] { '\t' });
+                    string line = reader.ReadLine();
+                    string[] values = line.Split(new char[] { '\t' });
 
                     if (values.Length == 2)
                     {
@@ -1098,48 +1098,48 @@ namespace DesignGroupNumbering
                         if (values[0].Equals("ColourbyThis"))
                         {
                             row["Filter"] = values[1];
-                            flag = true;
-                            num++;
+                            rowOpen = true;
+                            keyCount++;
                         }
                         if (values[0].Equals(StringResolver.GetString(18616)))
                         {
                             row["Prefix"] = values[1];
-                            flag = true;
-                            num++;
+                            rowOpen = true;
+                            keyCount++;
                         }
                         if (values[0].Equals(StringResolver.GetString(18606)))
                         {
                             row["Number"] = values[1];
-                            flag = true;
-                            num++;
+                            rowOpen = true;
+                            keyCount++;
                         }
                         if (values[0].Equals("Color"))
                         {
                             row["Color"] = values[1].ToUpper();
-                            flag = true;
-                            num++;
+                            rowOpen = true;
+                            keyCount++;
                         }
                     }
 
-                    // num counts key lines, not distinct keys, so a repeated key also adds to the
-                    // count toward 4.
-                    if (flag && str1 == "")
+                    // keyCount counts key lines, not distinct keys, so a repeated key also adds
+                    // to the count toward 4.
+                    if (rowOpen && line == "")
                     {
-                        if (num == 4)
+                        if (keyCount == 4)
                         {
                             DGNSettingsTable.Rows.Add(row);
-                            flag = false;
-                            num = 0;
+                            rowOpen = false;
+                            keyCount = 0;
                         }
                         else
                         {
                             //columns are missing from the settings file
-                            flag = false;
-                            num = 0;
+                            rowOpen = false;
+                            keyCount = 0;
                         }
                     }
                 }
-                stlUser.Close();
+                reader.Close();
             }
         }
 
